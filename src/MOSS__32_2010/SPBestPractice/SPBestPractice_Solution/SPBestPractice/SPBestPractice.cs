@@ -66,8 +66,8 @@ namespace SPConfigurator
         /// </summary>
         public class AppSettingsModifier
         {
-            private const string XMLCONFIGFILE = @"\Config\AppConfig.xml";                  // this is copied in with this name during build
-            private const string XMLRETRACTCONFIGFILE = @"\Config\RetractAppConfig.bin";    // name of the XML retract file
+            private const string XMLCONFIGFILE = @"/Config/AppConfig.xml";                  // this is copied in with this name during build
+            private const string XMLRETRACTCONFIGFILE = @"/Config/RetractAppConfig.bin";    // name of the XML retract file
             
             SPSite site;                                // SPSite object 
             SPListItem SPListItem;                      // needed but doesn't appear to be used
@@ -403,7 +403,7 @@ namespace SPConfigurator
                                                 {
                                                     XmlDocument xmlDoc = new XmlDocument();
                                                     xmlDoc.XmlResolver = null;
-                                                    xmlDoc.Load(properties.Definition.RootDirectory + @"\ExpirationPolicy\" + EP.Policy + ".xml");
+                                                    xmlDoc.Load(properties.Definition.RootDirectory + @"/ExpirationPolicy/" + EP.Policy + ".xml");
                                                     Microsoft.Office.RecordsManagement.InformationPolicy.Policy.ValidateManifest(xmlDoc.OuterXml);
                                                     Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCollection.Add(site, xmlDoc.OuterXml);
                                                 }
