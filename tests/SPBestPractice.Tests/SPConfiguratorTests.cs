@@ -58,11 +58,13 @@ namespace SPBestPractice.Tests
 </AppConfig>");
         }
 
-        SPFeatureReceiverProperties Properties => new SPFeatureReceiverProperties
+        static SPFeatureReceiverProperties PropertiesFor(SPSite site, string rootDirectory) => new SPFeatureReceiverProperties
         {
             Feature = new SPFeature { Parent = site },
-            Definition = new SPFeatureDefinition { RootDirectory = feature },
+            Definition = new SPFeatureDefinition { RootDirectory = rootDirectory },
         };
+
+        SPFeatureReceiverProperties Properties => PropertiesFor(site, feature);
 
         PolicyCollection Catalogue => new PolicyCatalog(site).PolicyList;
 
@@ -83,6 +85,17 @@ namespace SPBestPractice.Tests
             Assert.Equal("Retention", Catalogue[0].Name);
             Assert.Equal("Retention", Policy.GetPolicy(document).Name);
             Assert.Null(Policy.GetPolicy(locked));
+            Assert.False(File.Exists(LogPath));
+        }
+
+        [Fact]
+        public void TheShippedConfigActivatesTheFeatureOnTheExampleSite()
+        {
+            SPSite exampleSite = ActivateFeature.Program.CreateSite();
+
+            new SPConfigurator.SPConfigurator().FeatureActivated(PropertiesFor(exampleSite, AppContext.BaseDirectory));
+
+            Assert.Equal("Best Practice Site", exampleSite.RootWeb.Title);
             Assert.False(File.Exists(LogPath));
         }
 
