@@ -3,6 +3,7 @@ using System.IO;
 using Microsoft.Office.RecordsManagement.InformationPolicy;
 using Microsoft.SharePoint;
 using Xunit;
+using AppSettingsModifier = SPConfigurator.SPConfigurator.AppSettingsModifier;
 
 namespace SPBestPractice.Tests
 {
@@ -107,6 +108,23 @@ namespace SPBestPractice.Tests
 
             Assert.Equal(DefaultMaster, site.RootWeb.MasterUrl);
             Assert.Equal(DefaultMaster, site.RootWeb.CustomMasterUrl);
+        }
+
+        [Fact]
+        public void ActivationSavesTheEarlierMasterPagesForDeactivation()
+        {
+            site.RootWeb.MasterUrl = "/_catalogs/masterpage/earlier.master";
+            site.RootWeb.CustomMasterUrl = "/_catalogs/masterpage/earliersystem.master";
+
+            new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
+
+            Assert.Equal(new[]
+            {
+                new AppSettingsModifier.ApplyMasterPage { Name = "/_catalogs/masterpage/earlier.master", MasterPageType = AppSettingsModifier.MasterPageType.RegularMasterPage },
+                new AppSettingsModifier.ApplyMasterPage { Name = "/_catalogs/masterpage/earliersystem.master", MasterPageType = AppSettingsModifier.MasterPageType.SystemMasterPage },
+            }, new AppSettingsModifier().LoadSettingsForRetract(feature + "/Config/RetractAppConfig.bin").ApplyMasterPages);
+            new SPConfigurator.SPConfigurator().FeatureDeactivating(Properties);
+            Assert.False(File.Exists(LogPath));
         }
 
         [Fact]

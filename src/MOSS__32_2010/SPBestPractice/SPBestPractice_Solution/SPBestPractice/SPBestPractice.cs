@@ -361,6 +361,7 @@ namespace SPConfigurator
                 InitWeb(properties);
                 AppSettings = LoadSettingsFromAppConfig(properties);
                 ExistingAppSettingsBeforeSDP = LoadExistingAppSettingsFromSPSite(properties, site);
+                SaveExistingAppSettingsinXML(properties.Definition.RootDirectory + XMLRETRACTCONFIGFILE, ExistingAppSettingsBeforeSDP);
 
                 ApplySettingstoSPSite(AppSettings, ExistingAppSettingsBeforeSDP, null, true, properties);
             }
