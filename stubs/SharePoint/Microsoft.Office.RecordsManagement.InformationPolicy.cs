@@ -48,10 +48,10 @@ namespace Microsoft.Office.RecordsManagement.InformationPolicy
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(manifest);
-            XmlElement name = doc.DocumentElement.Name == "Policy" ? doc.DocumentElement["Name"] : null;
-            if (name == null || name.InnerText.Trim().Length == 0)
+            string name = doc.DocumentElement.Name == "Policy" ? doc.DocumentElement["Name"]?.InnerText.Trim() : null;
+            if (string.IsNullOrEmpty(name))
                 throw new ArgumentException("The policy manifest names no policy.", nameof(manifest));
-            return new Policy(name.InnerText.Trim());
+            return new Policy(name);
         }
 
         public static void ValidateManifest(string manifest) => FromManifest(manifest);

@@ -10,24 +10,19 @@ namespace SPBestPractice.Tests
     // One class, so that the tests, which each point TEMP at their own folder, run one at a time.
     public class SPConfiguratorTests : IDisposable
     {
-        const string SiteUrl = "http://sharepoint/sites/bestpractice";
         const string DefaultMaster = "/_catalogs/masterpage/default.master";
 
         readonly string feature = Directory.CreateTempSubdirectory("spfeature").FullName;
-        readonly SPSite site = new SPSite(SiteUrl);
-        readonly SPContentType document = new SPContentType { Name = "Document" };
-        readonly SPContentType locked = new SPContentType { Name = "Locked", Sealed = true };
+        readonly SPSite site = ActivateFeature.Program.CreateSite();
 
         public SPConfiguratorTests()
         {
             Environment.SetEnvironmentVariable("TEMP", feature);
-            site.RootWeb.PublishingFeatureActivated = true;
-            SPList documents = site.RootWeb.Lists.Add("Documents");
-            documents.ContentTypesEnabled = true;
-            documents.ContentTypes.Add(document);
-            documents.ContentTypes.Add(locked);
-            WriteFeature(SiteUrl);
+            WriteFeature(site.Url);
         }
+
+        SPContentType document => site.RootWeb.Lists["Documents"].ContentTypes[0];
+        SPContentType locked => site.RootWeb.Lists["Documents"].ContentTypes[1];
 
         public void Dispose() => Directory.Delete(feature, true);
 
@@ -59,13 +54,13 @@ namespace SPBestPractice.Tests
 </AppConfig>");
         }
 
-        static SPFeatureReceiverProperties PropertiesFor(SPSite site, string rootDirectory) => new SPFeatureReceiverProperties
+        SPFeatureReceiverProperties PropertiesFor(string rootDirectory) => new SPFeatureReceiverProperties
         {
             Feature = new SPFeature { Parent = site },
             Definition = new SPFeatureDefinition { RootDirectory = rootDirectory },
         };
 
-        SPFeatureReceiverProperties Properties => PropertiesFor(site, feature);
+        SPFeatureReceiverProperties Properties => PropertiesFor(feature);
 
         PolicyCollection Catalogue => new PolicyCatalog(site).PolicyList;
 
@@ -92,11 +87,9 @@ namespace SPBestPractice.Tests
         [Fact]
         public void TheShippedConfigActivatesTheFeatureOnTheExampleSite()
         {
-            SPSite exampleSite = ActivateFeature.Program.CreateSite();
+            new SPConfigurator.SPConfigurator().FeatureActivated(PropertiesFor(AppContext.BaseDirectory));
 
-            new SPConfigurator.SPConfigurator().FeatureActivated(PropertiesFor(exampleSite, AppContext.BaseDirectory));
-
-            Assert.Equal("Best Practice Site", exampleSite.RootWeb.Title);
+            Assert.Equal("Best Practice Site", site.RootWeb.Title);
             Assert.False(File.Exists(LogPath));
         }
 
