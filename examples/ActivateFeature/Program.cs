@@ -16,6 +16,10 @@ namespace ActivateFeature
         {
             SPSite site = new SPSite("http://sharepoint/sites/bestpractice");
             site.RootWeb.PublishingFeatureActivated = true;
+            site.RootWeb.Title = "Publishing Site";
+            site.RootWeb.MasterUrl = "/_catalogs/masterpage/nightandday.master";
+            site.RootWeb.CustomMasterUrl = "/_catalogs/masterpage/v4.master";
+            site.Audit.AuditFlags = SPAuditMaskType.View;
             SPList list = site.RootWeb.Lists.Add("Documents");
             list.ContentTypesEnabled = true;
             list.ContentTypes.Add(new SPContentType { Name = "Document" });

@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Office.RecordsManagement.InformationPolicy;
 using Microsoft.SharePoint;
 using Xunit;
-using AppSettingsModifier = SPConfigurator.SPConfigurator.AppSettingsModifier;
 
 namespace SPBestPractice.Tests
 {
@@ -67,7 +66,7 @@ namespace SPBestPractice.Tests
         [Fact]
         public void ActivationAppliesTheConfig()
         {
-            site.Audit.AuditFlags = SPAuditMaskType.Delete;
+            site.Audit.AuditFlags = SPAuditMaskType.Delete | SPAuditMaskType.Update;
 
             new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
 
@@ -75,7 +74,7 @@ namespace SPBestPractice.Tests
             Assert.Equal("Best Practice", web.Title);
             Assert.Equal("/_catalogs/masterpage/custom.master", web.MasterUrl);
             Assert.Equal("/_catalogs/masterpage/system.master", web.CustomMasterUrl);
-            Assert.Equal(SPAuditMaskType.CheckIn | SPAuditMaskType.CheckOut | SPAuditMaskType.Search, site.Audit.AuditFlags);
+            Assert.Equal(SPAuditMaskType.CheckIn | SPAuditMaskType.CheckOut | SPAuditMaskType.Search | SPAuditMaskType.Delete, site.Audit.AuditFlags);
             Assert.False(web.Lists["Documents"].ContentTypesEnabled);
             Assert.Equal(1, Catalogue.Count);
             Assert.Equal("Retention", Catalogue[0].Name);
@@ -94,30 +93,29 @@ namespace SPBestPractice.Tests
         }
 
         [Fact]
-        public void DeactivationPutsTheMasterPagesBackToDefault()
+        public void DeactivationPutsBackTheSettingsFromBeforeActivation()
         {
             new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
+            new SPConfigurator.SPConfigurator().FeatureDeactivating(Properties);
+
+            SPSite before = ActivateFeature.Program.CreateSite();
+            Assert.Equal(before.RootWeb.Title, site.RootWeb.Title);
+            Assert.Equal(before.RootWeb.MasterUrl, site.RootWeb.MasterUrl);
+            Assert.Equal(before.RootWeb.CustomMasterUrl, site.RootWeb.CustomMasterUrl);
+            Assert.Equal(before.Audit.AuditFlags, site.Audit.AuditFlags);
+            Assert.True(site.RootWeb.Lists["Documents"].ContentTypesEnabled);
+            Assert.False(File.Exists(LogPath));
+        }
+
+        [Fact]
+        public void DeactivationWithNoSavedSettingsPutsTheMasterPagesBackToDefault()
+        {
+            new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
+            File.Delete(Path.Combine(feature, "Config", "RetractAppConfig.bin"));
             new SPConfigurator.SPConfigurator().FeatureDeactivating(Properties);
 
             Assert.Equal(DefaultMaster, site.RootWeb.MasterUrl);
             Assert.Equal(DefaultMaster, site.RootWeb.CustomMasterUrl);
-        }
-
-        [Fact]
-        public void ActivationSavesTheEarlierMasterPagesForDeactivation()
-        {
-            site.RootWeb.MasterUrl = "/_catalogs/masterpage/earlier.master";
-            site.RootWeb.CustomMasterUrl = "/_catalogs/masterpage/earliersystem.master";
-
-            new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
-
-            Assert.Equal(new[]
-            {
-                new AppSettingsModifier.ApplyMasterPage { Name = "/_catalogs/masterpage/earlier.master", MasterPageType = AppSettingsModifier.MasterPageType.RegularMasterPage },
-                new AppSettingsModifier.ApplyMasterPage { Name = "/_catalogs/masterpage/earliersystem.master", MasterPageType = AppSettingsModifier.MasterPageType.SystemMasterPage },
-            }, new AppSettingsModifier().LoadSettingsForRetract(feature + "/Config/RetractAppConfig.bin").ApplyMasterPages);
-            new SPConfigurator.SPConfigurator().FeatureDeactivating(Properties);
-            Assert.False(File.Exists(LogPath));
         }
 
         [Fact]
@@ -157,13 +155,14 @@ namespace SPBestPractice.Tests
         }
 
         [Fact]
-        public void AnErrorIsWrittenToTheLogInTemp()
+        public void ActivationOnAWebThatIsNotAPublishingWebFailsAndLeavesTheSiteAlone()
         {
             site.RootWeb.PublishingFeatureActivated = false;
 
-            new SPConfigurator.SPConfigurator().FeatureActivated(Properties);
+            Assert.Throws<ArgumentException>(() => new SPConfigurator.SPConfigurator().FeatureActivated(Properties));
 
             Assert.Contains("The SPWeb must be a PublishingWeb", File.ReadAllText(LogPath));
+            Assert.Equal("Publishing Site", site.RootWeb.Title);
         }
     }
 }

@@ -125,6 +125,14 @@ namespace SPConfigurator
 
 					ExistingAppSettingsBeforeSDP.ApplyMasterPages = MasterPage;
 
+					if (site != null)
+					{
+						AppSettingsContainer CurrentAppSettings = LoadCurrentAppSettingsFromSPSite(properties, site);
+						ExistingAppSettingsBeforeSDP.AuditControl = CurrentAppSettings.AuditControl;
+						ExistingAppSettingsBeforeSDP.ListSettings = CurrentAppSettings.ListSettings;
+						ExistingAppSettingsBeforeSDP.WebTitles = AppSettings.WebTitles?.Select(WT => new Title { Site = WT.Site, Name = site.RootWeb.Title }).ToList();
+					}
+
 					return ExistingAppSettingsBeforeSDP;
             }
             
@@ -480,11 +488,11 @@ namespace SPConfigurator
                             }
                         }
 
-                        if (AppSettings.WebTitles != null && DeployOrRetract == true)
+                        if (AppSettings.WebTitles != null && (DeployOrRetract == true || ExistingAppSettingsBeforeSDP.WebTitles != null))
                         {
                             try
                             {
-                                foreach (Title WT in AppSettings.WebTitles)
+                                foreach (Title WT in DeployOrRetract ? AppSettings.WebTitles : ExistingAppSettingsBeforeSDP.WebTitles)
                                 {
                                     if (site != null)
                                     {
@@ -534,10 +542,10 @@ namespace SPConfigurator
                                     switch (AMP.MasterPageType)
                                     {
                                         case MasterPageType.SystemMasterPage:
-                                            web.CustomMasterUrl = @"/_catalogs/masterpage/default.master";
+                                            web.CustomMasterUrl = ExistingAppSettingsBeforeSDP.ApplyMasterPages?.Find(m => m.MasterPageType == AMP.MasterPageType).Name ?? @"/_catalogs/masterpage/default.master";
                                             break;
                                         case MasterPageType.RegularMasterPage:
-                                            web.MasterUrl = @"/_catalogs/masterpage/default.master";
+                                            web.MasterUrl = ExistingAppSettingsBeforeSDP.ApplyMasterPages?.Find(m => m.MasterPageType == AMP.MasterPageType).Name ?? @"/_catalogs/masterpage/default.master";
                                             break;
                                     }
                                 }
@@ -548,36 +556,37 @@ namespace SPConfigurator
                             }
                         }
 
-                        if (AppSettings.AuditControl != null && DeployOrRetract == true)
+                        if (AppSettings.AuditControl != null && (DeployOrRetract == true || ExistingAppSettingsBeforeSDP.AuditControl != null))
                         {
                             try
                             {
                                 siteAudit = site.Audit;
-                                SPAuditMaskType auditMask = new SPAuditMaskType();
+                                AuditControls AuditCtrl = DeployOrRetract ? AppSettings.AuditControl : ExistingAppSettingsBeforeSDP.AuditControl;
+                                SPAuditMaskType auditMask = siteAudit.AuditFlags;
 
-                                if(AppSettings.AuditControl.CheckingInOut != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.CheckingInOut) ? (SPAuditMaskType.CheckOut | SPAuditMaskType.CheckIn) : auditMask;
+                                if (AppSettings.AuditControl.CheckingInOut != null)
+                                    auditMask = (bool)AuditCtrl.CheckingInOut ? auditMask | SPAuditMaskType.CheckOut | SPAuditMaskType.CheckIn : auditMask & ~(SPAuditMaskType.CheckOut | SPAuditMaskType.CheckIn);
 
-                                if (AppSettings.AuditControl.DeletingRestoring != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.DeletingRestoring) ? (SPAuditMaskType.Undelete | SPAuditMaskType.Delete) : auditMask;
+                                if (AppSettings.AuditControl.DeletingRestoring != null)
+                                    auditMask = (bool)AuditCtrl.DeletingRestoring ? auditMask | SPAuditMaskType.Undelete | SPAuditMaskType.Delete : auditMask & ~(SPAuditMaskType.Undelete | SPAuditMaskType.Delete);
 
-                                if (AppSettings.AuditControl.EditingItems != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.EditingItems ? SPAuditMaskType.Update : auditMask);
+                                if (AppSettings.AuditControl.EditingItems != null)
+                                    auditMask = (bool)AuditCtrl.EditingItems ? auditMask | SPAuditMaskType.Update : auditMask & ~SPAuditMaskType.Update;
 
-                                if (AppSettings.AuditControl.EditingUsersPermissions != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.EditingUsersPermissions ? SPAuditMaskType.SecurityChange : auditMask);
+                                if (AppSettings.AuditControl.EditingUsersPermissions != null)
+                                    auditMask = (bool)AuditCtrl.EditingUsersPermissions ? auditMask | SPAuditMaskType.SecurityChange : auditMask & ~SPAuditMaskType.SecurityChange;
 
-                                if (AppSettings.AuditControl.EditingContentTypes != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.EditingContentTypes ? (SPAuditMaskType.SchemaChange | SPAuditMaskType.ProfileChange) : auditMask);
+                                if (AppSettings.AuditControl.EditingContentTypes != null)
+                                    auditMask = (bool)AuditCtrl.EditingContentTypes ? auditMask | SPAuditMaskType.SchemaChange | SPAuditMaskType.ProfileChange : auditMask & ~(SPAuditMaskType.SchemaChange | SPAuditMaskType.ProfileChange);
 
-                                if (AppSettings.AuditControl.MovingCopying != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.MovingCopying ? (SPAuditMaskType.Move | SPAuditMaskType.Copy) : auditMask);
+                                if (AppSettings.AuditControl.MovingCopying != null)
+                                    auditMask = (bool)AuditCtrl.MovingCopying ? auditMask | SPAuditMaskType.Move | SPAuditMaskType.Copy : auditMask & ~(SPAuditMaskType.Move | SPAuditMaskType.Copy);
 
-                                if (AppSettings.AuditControl.OpeningDownloadingDocuments != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.OpeningDownloadingDocuments ? SPAuditMaskType.View : auditMask);
+                                if (AppSettings.AuditControl.OpeningDownloadingDocuments != null)
+                                    auditMask = (bool)AuditCtrl.OpeningDownloadingDocuments ? auditMask | SPAuditMaskType.View : auditMask & ~SPAuditMaskType.View;
 
-                                if (AppSettings.AuditControl.SearchingSiteContent != null && DeployOrRetract == true)
-                                    auditMask |= ((bool)AppSettings.AuditControl.SearchingSiteContent ? SPAuditMaskType.Search : auditMask);
+                                if (AppSettings.AuditControl.SearchingSiteContent != null)
+                                    auditMask = (bool)AuditCtrl.SearchingSiteContent ? auditMask | SPAuditMaskType.Search : auditMask & ~SPAuditMaskType.Search;
 
                                 siteAudit.AuditFlags = auditMask;
 
@@ -590,11 +599,11 @@ namespace SPConfigurator
 
                         }
 
-                        if (AppSettings.ListSettings != null && DeployOrRetract == true)
+                        if (AppSettings.ListSettings != null && (DeployOrRetract == true || ExistingAppSettingsBeforeSDP.ListSettings != null))
                         {
                             try
                             {
-                                foreach (ListContentTypeManagement LCTM in AppSettings.ListSettings)
+                                foreach (ListContentTypeManagement LCTM in DeployOrRetract ? AppSettings.ListSettings : ExistingAppSettingsBeforeSDP.ListSettings)
                                 {
                                     for (int i = 0; i < lists.Count; i++)
                                     {
@@ -698,13 +707,14 @@ namespace SPConfigurator
                 catch (Exception ex)
                 {
                     LogToTempFolder(ex.Message.ToString());
+                    throw;
                 }
             }
 
             /// <summary>
             /// Removes all settings from our webside, all the settings were stored in a XML file when we activated the site. This method
             /// therefore will bind in the settings we had orignally stored and then use those settings to retract our implemetation to
-            /// just straight out of the box SharePoint.
+            /// the site as it was before, or the master pages to straight out of the box SharePoint where none were stored.
             /// </summary>
             public void RetractSettings(SPFeatureReceiverProperties properties)
             {
