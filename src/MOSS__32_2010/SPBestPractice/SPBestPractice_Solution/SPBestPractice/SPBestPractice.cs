@@ -539,13 +539,14 @@ namespace SPConfigurator
                             {
                                 foreach (ApplyMasterPage AMP in AppSettings.ApplyMasterPages)
                                 {
+                                    string SavedMasterPage = ExistingAppSettingsBeforeSDP.ApplyMasterPages?.Find(m => m.MasterPageType == AMP.MasterPageType).Name ?? @"/_catalogs/masterpage/default.master";
                                     switch (AMP.MasterPageType)
                                     {
                                         case MasterPageType.SystemMasterPage:
-                                            web.CustomMasterUrl = ExistingAppSettingsBeforeSDP.ApplyMasterPages?.Find(m => m.MasterPageType == AMP.MasterPageType).Name ?? @"/_catalogs/masterpage/default.master";
+                                            web.CustomMasterUrl = SavedMasterPage;
                                             break;
                                         case MasterPageType.RegularMasterPage:
-                                            web.MasterUrl = ExistingAppSettingsBeforeSDP.ApplyMasterPages?.Find(m => m.MasterPageType == AMP.MasterPageType).Name ?? @"/_catalogs/masterpage/default.master";
+                                            web.MasterUrl = SavedMasterPage;
                                             break;
                                     }
                                 }
