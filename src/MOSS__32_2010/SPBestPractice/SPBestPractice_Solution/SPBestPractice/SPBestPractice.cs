@@ -395,7 +395,7 @@ namespace SPConfigurator
                                     {
                                         if (site != null)
                                         {
-                                            if (site.Url.ToString() == EP.Name)
+                                            if (site.Url == EP.Name)
                                             {
                                                 Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog PolCatalog = new Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog(site);
                                                 Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCollection PolCollection = PolCatalog.PolicyList;
@@ -496,7 +496,7 @@ namespace SPConfigurator
                                 {
                                     if (site != null)
                                     {
-                                        if (site.Url.ToString() == WT.Site)
+                                        if (site.Url == WT.Site)
                                         {
                                             web = site.RootWeb;
                                             web.Title = WT.Name;
@@ -507,7 +507,7 @@ namespace SPConfigurator
                             }
                             catch (Exception xf)
                             {
-                                LogToTempFolder(xf.Message.ToString());
+                                LogToTempFolder(xf.Message);
                             }
                         }
 
@@ -530,7 +530,7 @@ namespace SPConfigurator
                             }
                             catch (Exception xf)
                             {
-                                LogToTempFolder(xf.Message.ToString());
+                                LogToTempFolder(xf.Message);
                             }
                         }
                         else if (AppSettings.ApplyMasterPages != null && DeployOrRetract == false)
@@ -553,7 +553,7 @@ namespace SPConfigurator
                             }
                             catch (Exception xf)
                             {
-                                LogToTempFolder(xf.Message.ToString());
+                                LogToTempFolder(xf.Message);
                             }
                         }
 
@@ -595,7 +595,7 @@ namespace SPConfigurator
                             }
                             catch (Exception xf)
                             {
-                                LogToTempFolder(xf.Message.ToString());
+                                LogToTempFolder(xf.Message);
                             }
 
                         }
@@ -619,14 +619,14 @@ namespace SPConfigurator
                             }
                             catch (Exception xf)
                             {
-                                LogToTempFolder(xf.Message.ToString());
+                                LogToTempFolder(xf.Message);
                             }
                         }
                     web.Update();
                 }
                 catch (Exception exgg)
                 {
-                    LogToTempFolder(exgg.Message.ToString());
+                    LogToTempFolder(exgg.Message);
                 }
             }
 
@@ -648,7 +648,7 @@ namespace SPConfigurator
                 }
                 catch (Exception ex)
                 {
-                    LogToTempFolder(ex.Message.ToString());
+                    LogToTempFolder(ex.Message);
                 }
             }
 
@@ -671,7 +671,7 @@ namespace SPConfigurator
                 }
                 catch (Exception xex)
                 {
-                    LogToTempFolder(xex.Message.ToString());
+                    LogToTempFolder(xex.Message);
                 }
 
                 return ExistingAppSettingsBeforeSDP;
@@ -707,7 +707,7 @@ namespace SPConfigurator
                 }
                 catch (Exception ex)
                 {
-                    LogToTempFolder(ex.Message.ToString());
+                    LogToTempFolder(ex.Message);
                     throw;
                 }
             }
