@@ -388,9 +388,8 @@ namespace SPConfigurator
 
                             try
                             {
-                                foreach (ExpirationPolicy ep in AppSettings.ExpirationPolicies)
+                                foreach (ExpirationPolicy EP in AppSettings.ExpirationPolicies)
                                 {
-                                    ExpirationPolicy EP = ep;
                                     if (EP.Type == "Site")
                                     {
                                         if (site != null)
@@ -422,9 +421,8 @@ namespace SPConfigurator
                                     
                                 }
                                 
-                                foreach (ExpirationPolicy ep in AppSettings.ExpirationPolicies)
+                                foreach (ExpirationPolicy EP in AppSettings.ExpirationPolicies)
                                 {
-                                    ExpirationPolicy EP = ep;
                                     if (EP.Type == "ContentType")
                                     {
                                         if (site != null)
