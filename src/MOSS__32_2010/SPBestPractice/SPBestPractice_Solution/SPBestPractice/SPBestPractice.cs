@@ -398,16 +398,16 @@ namespace SPConfigurator
                                             {
                                                 Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog PolCatalog = new Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog(site);
                                                 Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCollection PolCollection = PolCatalog.PolicyList;
-                                                bool RetVal = true;
+                                                bool PolicyIsNew = true;
                                                 for (int i = 0; i < PolCollection.Count; i++)
                                                 {
                                                     if (PolCollection[i].Name == EP.Policy)
                                                     {
-                                                        RetVal = false;
+                                                        PolicyIsNew = false;
                                                         break;
                                                     }
                                                 }
-                                                if (RetVal)
+                                                if (PolicyIsNew)
                                                 {
                                                     XmlDocument xmlDoc = new XmlDocument();
                                                     xmlDoc.XmlResolver = null;
@@ -429,16 +429,16 @@ namespace SPConfigurator
                                         {
                                             Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog PolCatalog = new Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCatalog(site);
                                             Microsoft.Office.RecordsManagement.InformationPolicy.PolicyCollection PolCollection = PolCatalog.PolicyList;
-                                            bool RetVal = false;
+                                            bool PolicyIsCatalogued = false;
                                             for (int i = 0; i < PolCollection.Count; i++)
                                             {
                                                 if (PolCollection[i].Name == EP.Policy)
                                                 {
-                                                    RetVal = true;
+                                                    PolicyIsCatalogued = true;
                                                     break;
                                                 }
                                             }
-                                            if (RetVal)
+                                            if (PolicyIsCatalogued)
                                             {
                                                 if (lists[EP.Name] != null)
                                                 {
