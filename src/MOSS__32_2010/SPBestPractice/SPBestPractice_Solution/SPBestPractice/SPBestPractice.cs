@@ -268,11 +268,11 @@ namespace SPConfigurator
                         case "ExpirationPolicies":
                             foreach (XmlElement el in node.ChildNodes)
                             {
-                                ExpirationPolicy ExpirationPolicies = new ExpirationPolicy();
-                                ExpirationPolicies.Type = el.GetAttribute("Type");
-                                ExpirationPolicies.Name = el.GetAttribute("Name");
-                                ExpirationPolicies.Policy = el.GetAttribute("Policy");
-                                ExpPolicies.Add(ExpirationPolicies);
+                                ExpirationPolicy expirationPolicy = new ExpirationPolicy();
+                                expirationPolicy.Type = el.GetAttribute("Type");
+                                expirationPolicy.Name = el.GetAttribute("Name");
+                                expirationPolicy.Policy = el.GetAttribute("Policy");
+                                ExpPolicies.Add(expirationPolicy);
                             }
                             LoadFromAppSettings.ExpirationPolicies = ExpPolicies;
                             break;
