@@ -622,9 +622,9 @@ namespace SPConfigurator
                         }
                     web.Update();
                 }
-                catch (Exception exgg)
+                catch (Exception ex)
                 {
-                    LogToTempFolder(exgg.Message);
+                    LogToTempFolder(ex.Message);
                 }
             }
 
